@@ -383,7 +383,7 @@ public sealed class WindowsDeviceSnapshotCollector : IDeviceSnapshotCollector
 
         // WMI arrays arrive joined with ", ", so splitting on commas and trimming restores the
         // entries; IPv6 entries are skipped.
-        foreach (var part in value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        foreach (var part in value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()))
         {
             if (IPAddress.TryParse(part, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork)
                 return ip.ToString();

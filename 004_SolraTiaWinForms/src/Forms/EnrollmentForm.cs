@@ -146,6 +146,7 @@ public sealed class EnrollmentForm : Form
         _serverHelp.ForeColor = Color.FromArgb(100, 116, 139);
         _serverHelp.Dock = DockStyle.Fill;
         _serverHelp.Visible = false;
+        root.Controls.Add(_serverHelp, 1, 9);
 
         _enrollButton.Click += async (_, _) => await EnrollAsync();
         _enrollButton.BackColor = Color.FromArgb(37, 99, 235);

@@ -1,0 +1,6 @@
+namespace SolraTia.Application.Abstractions;
+
+public interface ISecretProtector
+{
+    string Protect(string secret);
+}

@@ -1,0 +1,44 @@
+using System.Net.Http;
+using Microsoft.Extensions.DependencyInjection;
+using SolraTia.Application.Services;
+using SolraTia.Infrastructure.Windows.Api;
+using SolraTia.Infrastructure.Windows.Collectors;
+using SolraTia.Infrastructure.Windows.Security;
+using SolraTia.Infrastructure.Windows.Startup;
+using SolraTia.Infrastructure.Windows.Storage;
+using SolraTia.WinForms.Deployment;
+
+namespace SolraTia.Tests;
+
+/// <summary>
+/// Joins the real classes the way Program does, over a temporary data folder.
+/// </summary>
+internal sealed class AgentHarness : IDisposable
+{
+    public AgentHarness()
+    {
+        Folder = Path.Combine(Path.GetTempPath(), "solratia-" + Guid.NewGuid().ToString("N"));
+        SettingsStore = new JsonSettingsStore(Folder);
+        IdentityStore = new JsonAgentIdentityStore(Folder);
+        Startup = new RegistryStartupRegistrationService("/opt/solratia/SolraTia.WinForms.exe");
+        var httpClientFactory = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        ApiClient = new ITAgentApiClient(httpClientFactory);
+        Enrollment = new AgentEnrollmentService(SettingsStore, IdentityStore, new DpapiSecretProtector(), new WindowsDeviceSnapshotCollector(), ApiClient);
+    }
+
+    public string Folder { get; }
+    public JsonSettingsStore SettingsStore { get; }
+    public JsonAgentIdentityStore IdentityStore { get; }
+    public RegistryStartupRegistrationService Startup { get; }
+    public ITAgentApiClient ApiClient { get; }
+    public AgentEnrollmentService Enrollment { get; }
+
+    public Task<int> RunAsync(params string[] args) =>
+        new AgentDeploymentCommandRunner(SettingsStore, IdentityStore, Startup, Enrollment).ExecuteAsync(new AgentDeploymentCommandLine(args));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(Folder))
+            Directory.Delete(Folder, true);
+    }
+}
