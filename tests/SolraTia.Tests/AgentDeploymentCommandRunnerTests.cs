@@ -56,6 +56,22 @@ public sealed class AgentDeploymentCommandRunnerTests
     }
 
     [Fact]
+    public async Task Silent_enroll_registers_the_device_through_the_stand_in_or_exits_12()
+    {
+        using var agent = new AgentHarness();
+        var server = agent.StartServer(false, "KURULUM-42");
+
+        Assert.Equal(0, await agent.RunAsync("--silent-enroll", "--setup-code", "KURULUM-42", "--first-name", "Ayşe", "--last-name", "Yılmaz", "--server", server.BaseUrl, "--quiet"));
+        var identity = await agent.IdentityStore.LoadAsync();
+        Assert.Contains("device code " + identity!.DeviceCode, agent.ServerLog.ToString());
+        Assert.Equal(server.BaseUrl, (await agent.SettingsStore.LoadAsync()).ServerBaseUrl);
+
+        Assert.Equal(12, await agent.RunAsync("--clear-identity", "--silent-enroll", "--code", "YANLIS", "--name", "Ayşe", "--surname", "Yılmaz", "--quiet"));
+        Assert.Null(await agent.IdentityStore.LoadAsync());
+        agent.Startup.SetEnabled(false);
+    }
+
+    [Fact]
     public async Task Validate_install_reads_a_broken_settings_file_as_failure_code_2()
     {
         using var agent = new AgentHarness();

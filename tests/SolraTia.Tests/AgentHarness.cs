@@ -1,4 +1,8 @@
 using System.Net.Http;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using SolraTia.Application.Services;
 using SolraTia.Infrastructure.Windows.Api;
@@ -6,6 +10,7 @@ using SolraTia.Infrastructure.Windows.Collectors;
 using SolraTia.Infrastructure.Windows.Security;
 using SolraTia.Infrastructure.Windows.Startup;
 using SolraTia.Infrastructure.Windows.Storage;
+using SolraTia.Stubs.AgentServer;
 using SolraTia.WinForms.Deployment;
 
 namespace SolraTia.Tests;
@@ -15,6 +20,8 @@ namespace SolraTia.Tests;
 /// </summary>
 internal sealed class AgentHarness : IDisposable
 {
+    private AgentServer? _server;
+
     public AgentHarness()
     {
         Folder = Path.Combine(Path.GetTempPath(), "solratia-" + Guid.NewGuid().ToString("N"));
@@ -36,8 +43,28 @@ internal sealed class AgentHarness : IDisposable
     public Task<int> RunAsync(params string[] args) =>
         new AgentDeploymentCommandRunner(SettingsStore, IdentityStore, Startup, Enrollment).ExecuteAsync(new AgentDeploymentCommandLine(args));
 
+    public StringWriter ServerLog { get; } = new();
+
+    /// <summary>
+    /// Hosts the agent server stand-in on a free loopback port for this harness.
+    /// </summary>
+    public AgentServer StartServer(bool pendingApproval = false, params string[] setupCodes)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _server = new AgentServer($"http://localhost:{port}/", setupCodes, pendingApproval, ServerLog);
+        _server.Start();
+        return _server;
+    }
+
+    public static string Unprotect(string protectedSecret) =>
+        Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(protectedSecret), null, DataProtectionScope.CurrentUser));
+
     public void Dispose()
     {
+        _server?.Dispose();
         if (Directory.Exists(Folder))
             Directory.Delete(Folder, true);
     }

@@ -50,7 +50,7 @@ public sealed class ITAgentApiClient : IITAgentApiClient
     public async Task<ResolveProvisioningCodeResponse> ResolveProvisioningCodeAsync(
         string bootstrapBaseUrl, string setupCode, TimeSpan timeout, CancellationToken ct = default)
     {
-        var body = new { setupCode, SetupCode = setupCode };
+        var body = new { setupCode };
         // This collects every URL tried, across all base candidates, so the failure message shows
         // the full search.
         var attempted = new List<string>();
@@ -110,7 +110,6 @@ public sealed class ITAgentApiClient : IITAgentApiClient
         var body = new
         {
             setupCode = profile.SetupCode,
-            SetupCode = profile.SetupCode,
             organizationCode = profile.OrganizationCode,
             enrollmentCode = profile.EnrollmentCode,
             firstName = profile.FirstName,

@@ -1,0 +1,68 @@
+using SolraTia.Domain.Snapshots;
+
+namespace SolraTia.Tests;
+
+public sealed class AgentEnrollmentServiceTests
+{
+    [Fact]
+    public async Task Enrollment_against_the_stand_in_saves_settings_and_a_protected_identity()
+    {
+        using var agent = new AgentHarness();
+        var server = agent.StartServer(false, "KURULUM-42");
+
+        var result = await agent.Enrollment.EnrollAsync(Profile(server.BaseUrl, "KURULUM-42"));
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal("Cihaz başarıyla kaydedildi.", result.Message);
+        var settings = await agent.SettingsStore.LoadAsync();
+        Assert.Equal(server.BaseUrl, settings.ServerBaseUrl);
+        Assert.Equal(server.BaseUrl, settings.BootstrapBaseUrl);
+        var identity = await agent.IdentityStore.LoadAsync();
+        Assert.NotNull(identity);
+        Assert.True(identity!.IsValid);
+        Assert.Equal(result.Value!.DeviceCode, identity.DeviceCode);
+        Assert.Contains("device code " + identity.DeviceCode, agent.ServerLog.ToString());
+        var secret = AgentHarness.Unprotect(identity.ProtectedSecret);
+        Assert.Equal(64, secret.Length);
+        Assert.NotEqual(secret, identity.ProtectedSecret);
+    }
+
+    [Fact]
+    public async Task Enrollment_reports_pending_approval_when_the_server_holds_new_devices()
+    {
+        using var agent = new AgentHarness();
+        var server = agent.StartServer(true, "KURULUM-42");
+
+        var result = await agent.Enrollment.EnrollAsync(Profile(server.BaseUrl, "KURULUM-42"));
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal("Cihaz kaydı alındı. IT yöneticisi onayı bekleniyor.", result.Message);
+    }
+
+    [Fact]
+    public async Task Enrollment_refuses_missing_input_plain_public_http_and_unknown_codes_without_saving()
+    {
+        using var agent = new AgentHarness();
+        var server = agent.StartServer(false, "KURULUM-42");
+
+        Assert.Equal("Kurulum kodu gereklidir.", (await agent.Enrollment.EnrollAsync(Profile(server.BaseUrl, " "))).Message);
+        Assert.Equal("Ad gereklidir.", (await agent.Enrollment.EnrollAsync(Profile(server.BaseUrl, "KURULUM-42", firstName: ""))).Message);
+        Assert.Equal("Soyad gereklidir.", (await agent.Enrollment.EnrollAsync(Profile(server.BaseUrl, "KURULUM-42", lastName: ""))).Message);
+
+        var publicHttp = await agent.Enrollment.EnrollAsync(Profile("http://agent.example.org", "KURULUM-42"));
+        Assert.False(publicHttp.Success);
+        Assert.StartsWith("Production bağlantısı HTTPS olmalıdır.", publicHttp.Message);
+        Assert.Equal(string.Empty, agent.ServerLog.ToString());
+
+        var unknown = await agent.Enrollment.EnrollAsync(Profile(server.BaseUrl, "YANLIS"));
+        Assert.False(unknown.Success);
+        Assert.StartsWith("Kurulum kodu çözümlenemedi.", unknown.Message);
+        Assert.Contains(server.BaseUrl + "/api/agent/provisioning/resolve", unknown.Message);
+        Assert.Contains("POST /api/agent/provisioning/resolve -> 400", agent.ServerLog.ToString());
+        Assert.False(File.Exists(agent.SettingsStore.SettingsFilePath));
+        Assert.False(File.Exists(agent.IdentityStore.IdentityFilePath));
+    }
+
+    private static EnrollmentProfile Profile(string serverBaseUrl, string setupCode, string firstName = "Ayşe", string lastName = "Yılmaz") =>
+        new() { ServerBaseUrl = serverBaseUrl, SetupCode = setupCode, FirstName = firstName, LastName = lastName };
+}
