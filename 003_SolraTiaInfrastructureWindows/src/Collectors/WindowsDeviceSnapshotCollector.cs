@@ -99,7 +99,7 @@ public sealed class WindowsDeviceSnapshotCollector : IDeviceSnapshotCollector
                 Manufacturer = Get(bios, "Manufacturer"),
                 SerialHash = serial,
                 Status = "OK",
-                PropertiesJson = JsonSerializer.Serialize(bios ?? new Dictionary<string, string>())
+                PropertiesJson = JsonSerializer.Serialize(new { Manufacturer = Get(bios, "Manufacturer"), SMBIOSBIOSVersion = Get(bios, "SMBIOSBIOSVersion") })
             });
         }
         catch { }
