@@ -1,12 +1,14 @@
 /*
  * Stand-in for the bootstrap web app and the agent API that ITAgentApiClient calls, which cannot
- * be had here. It keeps its state in memory, computes every answer from what it was given and
- * what it has registered, and writes each request it answers and each id it creates to its log.
+ * be had here: provisioning, registration and the first route of every agent call. It keeps its
+ * state in memory, computes every answer from what it was given and what it has registered, and
+ * writes each request it answers and each id it creates to its log.
  */
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace SolraTia.Stubs.AgentServer;
 
@@ -100,7 +102,110 @@ public sealed class AgentServer : IDisposable
         if (method == "POST" && path == "api/agent/register")
             return Register(ReadBody(request));
 
+        foreach (var route in AgentRoutes)
+        {
+            var match = route.Pattern.Match(path);
+            if (route.Method != method || !match.Success)
+                continue;
+
+            var agent = Authenticate(request);
+            if (agent is null)
+                return (401, Failure("Agent kimliği doğrulanamadı."));
+
+            var body = method is "POST" or "PUT" ? ReadBody(request) : default;
+            return route.Handle(this, agent, match, body);
+        }
+
         return (404, Failure($"No route for {method} /{path}."));
+    }
+
+    private static readonly AgentRoute[] AgentRoutes =
+    {
+        new("POST", "api/agent/heartbeat", (s, a, _, _) => s.RecordStatus(a, true)),
+        new("POST", "api/agent/offline", (s, a, _, _) => s.RecordStatus(a, false)),
+        new("POST", "api/agent/snapshot", (s, a, _, body) => s.RecordSnapshot(a, body)),
+        new("POST", "api/agent/commands/poll", (_, a, _, _) => (200, new { success = true, message = $"{a.CommandResults.Count} command results recorded; no commands queued.", commands = Array.Empty<object>() })),
+        new("POST", "api/agent/commands/result", (s, a, _, body) => s.RecordCommandResult(a, body)),
+        new("POST", "api/agent/support-requests", (s, a, _, body) => s.CreateTicket(a, body)),
+        new("GET", "api/agent/support-requests", (_, a, _, _) => (200, new { success = true, message = $"{a.Tickets.Count} support requests.", tickets = a.Tickets.Values.ToArray() })),
+        new("GET", "api/agent/support-requests/(?<id>[^/]+)", (s, a, m, _) => s.OnTicket(a, m, "found", _ => { })),
+        new("PUT", "api/agent/support-requests/(?<id>[^/]+)", (s, a, m, body) => s.OnTicket(a, m, "updated", t => t.Details = body.ValueKind == JsonValueKind.Undefined ? t.Details : body.GetRawText())),
+        new("POST", "api/agent/support-requests/(?<id>[^/]+)/cancel", (s, a, m, _) => s.OnTicket(a, m, "cancelled", t => t.Status = "Cancelled")),
+        new("GET", "api/agent/messages", (_, a, _, _) => (200, new { success = true, message = "No messages.", messages = Array.Empty<object>() })),
+        new("POST", "api/agent/remote/sessions/(?<id>[^/]+)/(?<kind>frames|input/poll|files/poll|clipboard/text/poll)", (s, a, m, _) => s.RecordRemoteCall(a, m))
+    };
+
+    private RegisteredAgent? Authenticate(HttpListenerRequest request)
+    {
+        var agentId = request.Headers["X-Talvolia-Agent-Id"];
+        return agentId is not null
+               && _agents.TryGetValue(agentId, out var agent)
+               && agent.KeyId == request.Headers["X-Talvolia-Agent-KeyId"]
+               && agent.Secret == request.Headers["X-Talvolia-Agent-Secret"]
+            ? agent
+            : null;
+    }
+
+    private (int, object) RecordStatus(RegisteredAgent agent, bool online)
+    {
+        agent.Online = online;
+        agent.LastStatusUtc = DateTime.UtcNow;
+        _log.WriteLine($"Agent {agent.AgentId} is {(online ? "online" : "offline")} at {agent.LastStatusUtc:O}");
+        return (200, new { success = true, message = online ? "Heartbeat recorded." : "Offline status recorded." });
+    }
+
+    private (int, object) RecordSnapshot(RegisteredAgent agent, JsonElement body)
+    {
+        agent.LastSnapshot = body;
+        var components = body.ValueKind == JsonValueKind.Object && body.TryGetProperty("components", out var list) && list.ValueKind == JsonValueKind.Array
+            ? list.GetArrayLength()
+            : 0;
+        _log.WriteLine($"Snapshot of {Text(body, "machineName")} from agent {agent.AgentId} with {components} components");
+        return (200, new { success = true, message = $"Snapshot stored with {components} components." });
+    }
+
+    private (int, object) RecordCommandResult(RegisteredAgent agent, JsonElement body)
+    {
+        var commandId = Text(body, "commandId");
+        agent.CommandResults[commandId] = body.GetRawText();
+        _log.WriteLine($"Command result {commandId} from agent {agent.AgentId}");
+        return (200, new { success = true, message = $"Result of command {commandId} recorded." });
+    }
+
+    private (int, object) CreateTicket(RegisteredAgent agent, JsonElement body)
+    {
+        var ticket = new Ticket
+        {
+            Id = Guid.NewGuid(),
+            Status = "Open",
+            CreatedAtUtc = DateTime.UtcNow,
+            Details = body.ValueKind == JsonValueKind.Undefined ? "{}" : body.GetRawText()
+        };
+        agent.Tickets[ticket.Id] = ticket;
+        _log.WriteLine($"Support request {ticket.Id} created by agent {agent.AgentId}");
+        return (200, new { success = true, message = $"Support request {ticket.Id} created.", ticketId = ticket.Id });
+    }
+
+    private (int, object) OnTicket(RegisteredAgent agent, Match match, string done, Action<Ticket> change)
+    {
+        if (!Guid.TryParse(match.Groups["id"].Value, out var id) || !agent.Tickets.TryGetValue(id, out var ticket))
+            return (404, Failure("Support request not found."));
+
+        change(ticket);
+        ticket.UpdatedAtUtc = DateTime.UtcNow;
+        _log.WriteLine($"Support request {ticket.Id} {done} for agent {agent.AgentId}");
+        return (200, new { success = true, message = $"Support request {ticket.Id} {done}.", ticket });
+    }
+
+    private (int, object) RecordRemoteCall(RegisteredAgent agent, Match match)
+    {
+        var session = match.Groups["id"].Value;
+        if (!agent.RemoteSessions.TryGetValue(session, out var calls))
+            agent.RemoteSessions[session] = calls = new List<string>();
+
+        calls.Add(match.Groups["kind"].Value);
+        _log.WriteLine($"Remote session {session} of agent {agent.AgentId}: {match.Groups["kind"].Value} (call {calls.Count})");
+        return (200, new { success = true, message = $"Remote {match.Groups["kind"].Value} recorded for session {session}." });
     }
 
     private (int, object) Resolve(JsonElement body)
@@ -216,5 +321,34 @@ public sealed class AgentServer : IDisposable
         public string Secret { get; init; } = string.Empty;
         public string DeviceCode { get; init; } = string.Empty;
         public string MachineName { get; init; } = string.Empty;
+        public bool Online { get; set; }
+        public DateTime? LastStatusUtc { get; set; }
+        public JsonElement LastSnapshot { get; set; }
+        public Dictionary<string, string> CommandResults { get; } = new();
+        public Dictionary<Guid, Ticket> Tickets { get; } = new();
+        public Dictionary<string, List<string>> RemoteSessions { get; } = new();
+    }
+
+    private sealed class Ticket
+    {
+        public Guid Id { get; init; }
+        public string Status { get; set; } = string.Empty;
+        public DateTime CreatedAtUtc { get; init; }
+        public DateTime? UpdatedAtUtc { get; set; }
+        public string Details { get; set; } = "{}";
+    }
+
+    private sealed class AgentRoute
+    {
+        public AgentRoute(string method, string pattern, Func<AgentServer, RegisteredAgent, Match, JsonElement, (int, object)> handle)
+        {
+            Method = method;
+            Pattern = new Regex("^" + pattern + "$", RegexOptions.IgnoreCase);
+            Handle = handle;
+        }
+
+        public string Method { get; }
+        public Regex Pattern { get; }
+        public Func<AgentServer, RegisteredAgent, Match, JsonElement, (int, object)> Handle { get; }
     }
 }

@@ -44,6 +44,7 @@ public sealed class AgentEnrollmentServiceTests
     {
         using var agent = new AgentHarness();
         var server = agent.StartServer(false, "KURULUM-42");
+        var settingsBefore = File.ReadAllText(agent.SettingsStore.SettingsFilePath);
 
         Assert.Equal("Kurulum kodu gereklidir.", (await agent.Enrollment.EnrollAsync(Profile(server.BaseUrl, " "))).Message);
         Assert.Equal("Ad gereklidir.", (await agent.Enrollment.EnrollAsync(Profile(server.BaseUrl, "KURULUM-42", firstName: ""))).Message);
@@ -59,7 +60,7 @@ public sealed class AgentEnrollmentServiceTests
         Assert.StartsWith("Kurulum kodu çözümlenemedi.", unknown.Message);
         Assert.Contains(server.BaseUrl + "/api/agent/provisioning/resolve", unknown.Message);
         Assert.Contains("POST /api/agent/provisioning/resolve -> 400", agent.ServerLog.ToString());
-        Assert.False(File.Exists(agent.SettingsStore.SettingsFilePath));
+        Assert.Equal(settingsBefore, File.ReadAllText(agent.SettingsStore.SettingsFilePath));
         Assert.False(File.Exists(agent.IdentityStore.IdentityFilePath));
     }
 

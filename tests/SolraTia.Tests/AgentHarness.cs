@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using SolraTia.Application.Services;
+using SolraTia.Domain.Settings;
 using SolraTia.Infrastructure.Windows.Api;
 using SolraTia.Infrastructure.Windows.Collectors;
 using SolraTia.Infrastructure.Windows.Security;
@@ -46,7 +47,8 @@ internal sealed class AgentHarness : IDisposable
     public StringWriter ServerLog { get; } = new();
 
     /// <summary>
-    /// Hosts the agent server stand-in on a free loopback port for this harness.
+    /// Hosts the agent server stand-in on a free loopback port and points the settings at it, as
+    /// --write-settings --server does, so no default public host is tried.
     /// </summary>
     public AgentServer StartServer(bool pendingApproval = false, params string[] setupCodes)
     {
@@ -56,6 +58,7 @@ internal sealed class AgentHarness : IDisposable
         probe.Stop();
         _server = new AgentServer($"http://localhost:{port}/", setupCodes, pendingApproval, ServerLog);
         _server.Start();
+        SettingsStore.SaveAsync(new AgentSettings { ServerBaseUrl = _server.BaseUrl, BootstrapBaseUrl = _server.BaseUrl }).GetAwaiter().GetResult();
         return _server;
     }
 
