@@ -128,7 +128,7 @@ public sealed class AgentServer : IDisposable
         new("POST", "api/agent/commands/result", (s, a, _, body) => s.RecordCommandResult(a, body)),
         new("POST", "api/agent/support-requests", (s, a, _, body) => s.CreateTicket(a, body)),
         new("GET", "api/agent/support-requests", (_, a, _, _) => (200, new { success = true, message = $"{a.Tickets.Count} support requests.", tickets = a.Tickets.Values.ToArray() })),
-        new("GET", "api/agent/support-requests/(?<id>[^/]+)", (s, a, m, _) => s.OnTicket(a, m, "found", _ => { })),
+        new("GET", "api/agent/support-requests/(?<id>[^/]+)", (s, a, m, _) => s.OnTicket(a, m, "found", null)),
         new("PUT", "api/agent/support-requests/(?<id>[^/]+)", (s, a, m, body) => s.OnTicket(a, m, "updated", t => t.Details = body.ValueKind == JsonValueKind.Undefined ? t.Details : body.GetRawText())),
         new("POST", "api/agent/support-requests/(?<id>[^/]+)/cancel", (s, a, m, _) => s.OnTicket(a, m, "cancelled", t => t.Status = "Cancelled")),
         new("GET", "api/agent/messages", (_, a, _, _) => (200, new { success = true, message = "No messages.", messages = Array.Empty<object>() })),
@@ -186,13 +186,17 @@ public sealed class AgentServer : IDisposable
         return (200, new { success = true, message = $"Support request {ticket.Id} created.", ticketId = ticket.Id });
     }
 
-    private (int, object) OnTicket(RegisteredAgent agent, Match match, string done, Action<Ticket> change)
+    private (int, object) OnTicket(RegisteredAgent agent, Match match, string done, Action<Ticket>? change)
     {
         if (!Guid.TryParse(match.Groups["id"].Value, out var id) || !agent.Tickets.TryGetValue(id, out var ticket))
             return (404, Failure("Support request not found."));
 
-        change(ticket);
-        ticket.UpdatedAtUtc = DateTime.UtcNow;
+        if (change is not null)
+        {
+            change(ticket);
+            ticket.UpdatedAtUtc = DateTime.UtcNow;
+        }
+
         _log.WriteLine($"Support request {ticket.Id} {done} for agent {agent.AgentId}");
         return (200, new { success = true, message = $"Support request {ticket.Id} {done}.", ticket });
     }
@@ -273,7 +277,7 @@ public sealed class AgentServer : IDisposable
         string code;
         do
         {
-            code = "DEV-" + RandomToken(4).Substring(0, 6).ToUpperInvariant();
+            code = "DEV-" + RandomToken(3).ToUpperInvariant();
         }
         while (_agents.Values.Any(a => a.DeviceCode == code));
 
@@ -293,7 +297,11 @@ public sealed class AgentServer : IDisposable
     {
         using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
         var text = reader.ReadToEnd();
-        return string.IsNullOrWhiteSpace(text) ? default : JsonDocument.Parse(text).RootElement.Clone();
+        if (string.IsNullOrWhiteSpace(text))
+            return default;
+
+        using var document = JsonDocument.Parse(text);
+        return document.RootElement.Clone();
     }
 
     // The agent client writes camelCase names; they are read without case, as the real server does.
