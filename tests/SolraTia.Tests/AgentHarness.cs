@@ -14,6 +14,9 @@ using SolraTia.Infrastructure.Windows.Storage;
 using SolraTia.Stubs.AgentServer;
 using SolraTia.WinForms.Deployment;
 
+// Mono creates the user's DPAPI key pair on first use; parallel classes would each create one and lose a secret.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SolraTia.Tests;
 
 /// <summary>
