@@ -279,7 +279,8 @@ public sealed class AgentEnrollmentService
 
     /// <summary>
     /// Unlike the registration candidates, these keep any path because they use NormalizeServerUrl.
-    /// Order is the stored agent API base, then the primary bootstrap, then the loopback addresses.
+    /// Order is the stored agent API base, then the primary bootstrap, then, in development, the
+    /// loopback addresses.
     /// </summary>
     private static IEnumerable<string> BuildBootstrapCandidates(string primaryBootstrapUrl, string agentApiBaseUrl, bool isDevelopment)
     {
@@ -300,7 +301,8 @@ public sealed class AgentEnrollmentService
 
         Add(agentApiBaseUrl);
         Add(primaryBootstrapUrl);
-        if (isDevelopment || IsLikelyDefaultProductionBootstrap(primaryBootstrapUrl))
+        // A local responder is trusted to name the server only in development.
+        if (isDevelopment)
         {
             Add("http://localhost:5011");
             Add("http://127.0.0.1:5011");
@@ -359,18 +361,6 @@ public sealed class AgentEnrollmentService
                || uri.AbsolutePath.Contains("agent", StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>
-    /// True when the host contains a fixed name fragment, ignoring case. Input that does not parse
-    /// gives false.
-    /// </summary>
-    private static bool IsLikelyDefaultProductionBootstrap(string bootstrapUrl)
-    {
-        if (!Uri.TryCreate(bootstrapUrl, UriKind.Absolute, out var uri))
-            return false;
-
-        return uri.Host.Contains("cylevan", StringComparison.OrdinalIgnoreCase);
-    }
-
     private static bool IsAllowedEndpoint(string serverBaseUrl, bool isDevelopment)
     {
         if (!Uri.TryCreate(serverBaseUrl, UriKind.Absolute, out var uri))
@@ -384,8 +374,6 @@ public sealed class AgentEnrollmentService
 
         return isDevelopment ||
                uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
-               uri.Host.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase) ||
-               uri.Host.StartsWith("192.168.", StringComparison.OrdinalIgnoreCase) ||
-               uri.Host.StartsWith("10.", StringComparison.OrdinalIgnoreCase);
+               uri.Host.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase);
     }
 }

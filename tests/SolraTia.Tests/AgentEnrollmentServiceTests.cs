@@ -1,4 +1,6 @@
+using SolraTia.Domain.Settings;
 using SolraTia.Domain.Snapshots;
+using SolraTia.Stubs.AgentServer;
 
 namespace SolraTia.Tests;
 
@@ -53,6 +55,8 @@ public sealed class AgentEnrollmentServiceTests
         var publicHttp = await agent.Enrollment.EnrollAsync(Profile("http://agent.example.org", "KURULUM-42"));
         Assert.False(publicHttp.Success);
         Assert.StartsWith("Production bağlantısı HTTPS olmalıdır.", publicHttp.Message);
+        var privateRangeName = await agent.Enrollment.EnrollAsync(Profile("http://10.intranet.invalid", "KURULUM-42"));
+        Assert.StartsWith("Production bağlantısı HTTPS olmalıdır.", privateRangeName.Message);
         Assert.Equal(string.Empty, agent.ServerLog.ToString());
 
         var unknown = await agent.Enrollment.EnrollAsync(Profile(server.BaseUrl, "YANLIS"));
@@ -62,6 +66,21 @@ public sealed class AgentEnrollmentServiceTests
         Assert.Contains("POST /api/agent/provisioning/resolve -> 400", agent.ServerLog.ToString());
         Assert.Equal(settingsBefore, File.ReadAllText(agent.SettingsStore.SettingsFilePath));
         Assert.False(File.Exists(agent.IdentityStore.IdentityFilePath));
+    }
+
+    [Fact]
+    public async Task Production_enrollment_does_not_fall_back_to_the_local_development_bootstrap()
+    {
+        using var agent = new AgentHarness();
+        using var local = new AgentServer("http://localhost:5011/", new[] { "KURULUM-42" }, false, agent.ServerLog);
+        local.Start();
+        await agent.SettingsStore.SaveAsync(new AgentSettings { BootstrapBaseUrl = "https://setup.cylevan.invalid", ServerBaseUrl = "https://setup.cylevan.invalid" });
+
+        var result = await agent.Enrollment.EnrollAsync(Profile(string.Empty, "KURULUM-42"));
+
+        Assert.StartsWith("Kurulum kodu çözümlenemedi.", result.Message);
+        Assert.DoesNotContain("localhost:5011", result.Message);
+        Assert.Equal(string.Empty, agent.ServerLog.ToString());
     }
 
     private static EnrollmentProfile Profile(string serverBaseUrl, string setupCode, string firstName = "Ayşe", string lastName = "Yılmaz") =>
