@@ -69,7 +69,7 @@ public sealed class ITAgentApiClient : IITAgentApiClient
                 {
                     response = await client.PostAsJsonAsync(route, body, JsonOptions, ct).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (IsTransientHttpFailure(ex))
+                catch (Exception ex) when (IsTransientHttpFailure(ex, ct))
                 {
                     // Status 0 marks a request that never got an HTTP response.
                     // BuildFailureMessage renders that status as "no response", and the exception
@@ -143,7 +143,7 @@ public sealed class ITAgentApiClient : IITAgentApiClient
                 {
                     response = await client.PostAsJsonAsync(route, body, JsonOptions, ct).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (IsTransientHttpFailure(ex))
+                catch (Exception ex) when (IsTransientHttpFailure(ex, ct))
                 {
                     last = new ResponseEnvelope<RegisterAgentResponse>(new RegisterAgentResponse(), 0, ex.Message);
                     continue;
@@ -372,7 +372,7 @@ public sealed class ITAgentApiClient : IITAgentApiClient
                 {
                     response = await client.GetAsync(route, ct).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (IsTransientHttpFailure(ex))
+                catch (Exception ex) when (IsTransientHttpFailure(ex, ct))
                 {
                     last = new ResponseEnvelope<T>(new T(), 0, ex.Message);
                     continue;
@@ -433,7 +433,7 @@ public sealed class ITAgentApiClient : IITAgentApiClient
                 {
                     response = await client.PutAsJsonAsync(route, request, JsonOptions, ct).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (IsTransientHttpFailure(ex))
+                catch (Exception ex) when (IsTransientHttpFailure(ex, ct))
                 {
                     last = new ResponseEnvelope<TResponse>(new TResponse(), 0, ex.Message);
                     continue;
@@ -491,7 +491,7 @@ public sealed class ITAgentApiClient : IITAgentApiClient
                 {
                     response = await client.PostAsJsonAsync(route, request, JsonOptions, ct).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (IsTransientHttpFailure(ex))
+                catch (Exception ex) when (IsTransientHttpFailure(ex, ct))
                 {
                     last = new ResponseEnvelope<TResponse>(new TResponse(), 0, ex.Message);
                     continue;
@@ -686,11 +686,13 @@ public sealed class ITAgentApiClient : IITAgentApiClient
 
     /// <summary>
     /// These are the failures treated as "no response": the route loop continues and the attempt is
-    /// recorded with status 0. Any other exception propagates to the caller.
+    /// recorded with status 0. Any other exception, and the caller's own cancellation, propagates to
+    /// the caller.
     /// </summary>
-    private static bool IsTransientHttpFailure(Exception ex)
+    private static bool IsTransientHttpFailure(Exception ex, CancellationToken ct)
     {
-        return ex is HttpRequestException or TaskCanceledException or TimeoutException or IOException;
+        return !ct.IsCancellationRequested &&
+               ex is HttpRequestException or TaskCanceledException or TimeoutException or IOException;
     }
 
     /// <summary>
