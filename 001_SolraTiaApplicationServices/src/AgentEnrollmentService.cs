@@ -374,6 +374,7 @@ public sealed class AgentEnrollmentService
 
         return isDevelopment ||
                uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
-               uri.Host.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase);
+               uri.Host.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase) ||
+               uri.Host.Equals("[::1]", StringComparison.OrdinalIgnoreCase);
     }
 }

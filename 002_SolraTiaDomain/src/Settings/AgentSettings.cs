@@ -111,5 +111,5 @@ public sealed class AgentSettings
     private static bool IsLoopback(string host) =>
         host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
         host.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase) ||
-        host.Equals("::1", StringComparison.OrdinalIgnoreCase);
+        host.Equals("[::1]", StringComparison.OrdinalIgnoreCase);
 }

@@ -681,7 +681,7 @@ public sealed class ITAgentApiClient : IITAgentApiClient
     {
         return host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
                host.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase) ||
-               host.Equals("::1", StringComparison.OrdinalIgnoreCase);
+               host.Equals("[::1]", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
