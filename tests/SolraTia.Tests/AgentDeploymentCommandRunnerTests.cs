@@ -65,6 +65,9 @@ public sealed class AgentDeploymentCommandRunnerTests
         var identity = await agent.IdentityStore.LoadAsync();
         Assert.Contains("device code " + identity!.DeviceCode, agent.ServerLog.ToString());
         Assert.Equal(server.BaseUrl, (await agent.SettingsStore.LoadAsync()).ServerBaseUrl);
+        Assert.True(agent.Startup.IsEnabled());
+        Assert.Equal(0, await agent.RunAsync("--disable-startup", "--silent-enroll", "--setup-code", "KURULUM-42", "--first-name", "Ayşe", "--last-name", "Yılmaz", "--server", server.BaseUrl, "--quiet"));
+        Assert.False(agent.Startup.IsEnabled());
 
         Assert.Equal(12, await agent.RunAsync("--clear-identity", "--silent-enroll", "--code", "YANLIS", "--name", "Ayşe", "--surname", "Yılmaz", "--quiet"));
         Assert.Null(await agent.IdentityStore.LoadAsync());

@@ -147,9 +147,9 @@ internal sealed class AgentDeploymentCommandRunner
         await _settingsStore.SaveAsync(settings, ct).ConfigureAwait(false);
         messages.Add("Settings written: " + _settingsStore.SettingsFilePath);
 
-        // Saving StartWithWindows=true also registers startup at once; false does not unregister
-        // it, which needs --disable-startup.
-        if (settings.StartWithWindows)
+        // Saving StartWithWindows=true also registers startup at once, unless the same call asks
+        // for --disable-startup; false does not unregister it, which needs --disable-startup.
+        if (settings.StartWithWindows && !commandLine.HasFlag("--disable-startup"))
         {
             _startupRegistration.SetEnabled(true);
             messages.Add("Startup registration enabled because StartWithWindows=true.");
