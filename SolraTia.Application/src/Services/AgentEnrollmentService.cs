@@ -154,9 +154,8 @@ public sealed class AgentEnrollmentService
         var registerCandidates = BuildRegistrationCandidates(finalServerUrl, bootstrapUrl, settings.AgentApiBaseUrl).ToArray();
         foreach (var candidate in registerCandidates)
         {
-            var checkedCandidate = candidate;
             // Blocked candidates are still recorded, so the failure message lists them.
-            if (!IsAllowedEndpoint(checkedCandidate, settings.IsDevelopment))
+            if (!IsAllowedEndpoint(candidate, settings.IsDevelopment))
             {
                 registrationAttempts.Add($"{candidate} => blocked by endpoint policy");
                 continue;
@@ -170,11 +169,11 @@ public sealed class AgentEnrollmentService
                 EnrollmentCode = profile.EnrollmentCode,
                 FirstName = profile.FirstName,
                 LastName = profile.LastName,
-                ServerBaseUrl = checkedCandidate
+                ServerBaseUrl = candidate
             };
 
             var tryRegister = await _apiClient.RegisterAsync(
-                checkedCandidate,
+                candidate,
                 nextProfile,
                 snapshot,
                 settings.AgentVersion,
@@ -183,12 +182,12 @@ public sealed class AgentEnrollmentService
             // response always holds the latest attempt, so after the loop it is either the success
             // or the last failure.
             response = tryRegister;
-            registrationAttempts.Add($"{checkedCandidate} => {(tryRegister.Success ? "Success" : tryRegister.Message)}");
+            registrationAttempts.Add($"{candidate} => {(tryRegister.Success ? "Success" : tryRegister.Message)}");
 
             if (!tryRegister.Success)
                 continue;
 
-            successfulServerBaseUrl = NormalizeServerBaseUrl(checkedCandidate);
+            successfulServerBaseUrl = NormalizeServerBaseUrl(candidate);
             break;
         }
 

@@ -26,7 +26,7 @@ public sealed class AgentSettings
     public bool HasRemotePassword { get; set; }
     public DateTime? PolicyUpdatedAtUtc { get; set; }
     public DateTime? MessageUpdatedAtUtc { get; set; }
-    public string AgentVersion { get; set; } = "0.8.1-real8.1";
+    public string AgentVersion { get; set; } = Common.AgentConstants.AgentVersion;
     public bool StartWithWindows { get; set; } = true;
     public bool StartMinimizedToTray { get; set; } = true;
     public bool SnapshotOnStartup { get; set; } = true;

@@ -41,7 +41,7 @@ public sealed class DeviceComponent
 {
     public string ComponentType { get; init; } = "Unknown";
     /// <summary>
-    /// Empty by default; the shown code does not enforce uniqueness.
+    /// Empty by default; this type does not enforce uniqueness.
     /// </summary>
     public string StableKey { get; init; } = string.Empty;
     public string DisplayName { get; init; } = string.Empty;

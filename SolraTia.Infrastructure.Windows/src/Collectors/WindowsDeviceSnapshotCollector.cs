@@ -421,7 +421,7 @@ internal sealed class WmiReader
         // comes back empty; callers must name the properties they read.
         var selected = properties.Length == 0 ? "*" : string.Join(",", properties);
         using var searcher = new ManagementObjectSearcher($"SELECT {selected} FROM {className}");
-        foreach (ManagementObject item in searcher.Get().OfType<ManagementObject>())
+        foreach (var item in searcher.Get().OfType<ManagementObject>())
         {
             // Case-insensitive keys let callers read a property regardless of how WMI cases its
             // name.

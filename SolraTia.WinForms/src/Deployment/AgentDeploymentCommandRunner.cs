@@ -4,7 +4,6 @@ using SolraTia.Domain.Common;
 using SolraTia.Domain.Settings;
 using SolraTia.Domain.Snapshots;
 using System.Text;
-using System.Windows.Forms;
 
 namespace SolraTia.WinForms.Deployment;
 
